@@ -341,7 +341,8 @@ namespace Zennorio.Utils
 			if (isWrapperLive)
 				throw new InvalidOperationException("The underlying stream is already open in a wrapper! Dispose that wrapper first, before creating a new one!");
 
-			// Return requested wrapper:
+			// Return requested wrapper, which stays live until it is disposed:
+			isWrapperLive = true;
 			return new EchoStream(fileStream, readOnly, this);
 		}
 

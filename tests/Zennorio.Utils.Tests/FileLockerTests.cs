@@ -124,6 +124,20 @@ namespace Zennorio.Utils.Tests
         }
 
         [Fact]
+        public void SimulateOpen_RefusesASecondWrapperUntilTheFirstIsDisposed()
+        {
+            using (var locker = LockAll(WriteFile("data.txt", 1)))
+            {
+                var first = locker.SimulateOpen(true);
+                Assert.Throws<InvalidOperationException>(() => locker.SimulateOpen(true));
+                Assert.Throws<InvalidOperationException>(() => locker.SimulateCreate());
+
+                first.Dispose();
+                locker.SimulateCreate().Dispose();
+            }
+        }
+
+        [Fact]
         public void Checks_ReportEmptyAndZeroFiles()
         {
             using (var empty = FileLocker.Lock(WriteFile("empty.txt"), FileMode.Open, false, false, false, false))
