@@ -26,7 +26,7 @@ namespace Zennorio.Utils.Tests
             Registry.SetValue(device, "FriendlyName", "Standard Serial over Bluetooth link (" + portName + ")");
             Registry.SetValue(device, "Class", deviceClass);
             Registry.SetValue(device, "Capabilities", capabilities, RegistryValueKind.DWord);
-            if (portName != null) Registry.SetValue(device + @"\Device Parameters", "PortName", portName);
+            Registry.SetValue(device + @"\Device Parameters", portName != null ? "PortName" : "PollingPeriod", portName ?? "0");
 
             var service = Hklm + ControlSet + $@"\services\BTHPORT\Parameters\LocalServices\{SppUuid}\{valueName}";
             Registry.SetValue(service, "ServiceName", serviceName);
