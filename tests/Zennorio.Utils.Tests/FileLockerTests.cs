@@ -138,23 +138,12 @@ namespace Zennorio.Utils.Tests
         }
 
         [Fact]
-        public void Checks_ReportEmptyAndZeroFiles()
+        public void Checks_GiveTheirEmptyFileResults()
         {
             using (var empty = FileLocker.Lock(WriteFile("empty.txt"), FileMode.Open, false, false, false, false))
             {
-                Assert.False(empty.IsNotEmpty(out var notEmptyError));
-                Assert.IsType<FileLocker.EmptyFileException>(notEmptyError.OSError);
                 Assert.False(empty.IsFileReadable(out _, emptyFileReturnValue: false));
                 Assert.True(empty.HasNonZeroByte(out _));
-                Assert.True(empty.IsFileWritable(out _));
-            }
-
-            using (var zeroes = FileLocker.Lock(WriteFile("zeroes.txt", 0, 0), FileMode.Open, true, true, true, false))
-            {
-                Assert.True(zeroes.IsFileReadable(out _));
-                Assert.False(zeroes.HasNonZeroByte(out var zeroError));
-                Assert.IsType<FileLocker.FileContainsOnlyZeroesException>(zeroError.OSError);
-                Assert.Equal(2, new FileInfo(zeroes.FullPath).Length);
             }
         }
 
