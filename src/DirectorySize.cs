@@ -38,9 +38,11 @@ namespace Zennorio.Utils
             var directoryInfo = new DirectoryInfo(directoryPath);
             var files = OrderByAge(directoryInfo.GetFiles("*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly), fileAgeSource).ToList();
 
+            long undeletableBytes = 0;
+
             long GetTotalSizeInBytes()
             {
-                return files.Select(fileInfo => fileInfo.Length).Sum();
+                return files.Select(fileInfo => fileInfo.Length).Sum() + undeletableBytes;
             }
 
             if ((files?.Count ?? 0) == 0)
@@ -55,7 +57,10 @@ namespace Zennorio.Utils
                 var fileInfo = files[0];
                 files.RemoveAt(0);
 
-                TryDelete(fileInfo);
+                if (!TryDelete(fileInfo))
+                {
+                    undeletableBytes += fileInfo.Length;
+                }
             }
         }
 
@@ -73,15 +78,17 @@ namespace Zennorio.Utils
         }
 
 
-        private static void TryDelete(FileInfo fileInfo)
+        private static bool TryDelete(FileInfo fileInfo)
         {
             try
             {
                 fileInfo.Delete();
+                return true;
             }
             catch (Exception exception)
             {
                 ZennorioUtils.RaiseSilentErrorLog("Failed to delete file!", exception);
+                return false;
             }
         }
 

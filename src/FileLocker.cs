@@ -124,9 +124,10 @@ namespace Zennorio.Utils
 					throw new ArgumentException($"Unknown file mode: {mode}!");
 				}
 
-				// Open and lock the file
+				// Open and lock the file, Append opens or creates it with read/write access at its end:
 				lockFile = new FileStream(
-					fullPath, mode, DefaultFileAccess, fileShare, 4096, FileOptions.WriteThrough);
+					fullPath, mode == FileMode.Append ? FileMode.OpenOrCreate : mode, DefaultFileAccess, fileShare, 4096, FileOptions.WriteThrough);
+				if (mode == FileMode.Append) lockFile.Seek(0, SeekOrigin.End);
 			}
 			catch (Exception ex) {
 				if (ShouldRethrowAsIs(ex)) throw;
@@ -142,7 +143,7 @@ namespace Zennorio.Utils
 
 				// Check that it is acceptible, or fail:
 				bool fileIsAcceptable = instance.CheckFileAccess(
-					ensureNotEmpty, ensureReadable, ensureWritable,
+					ensureNotEmpty && mode != FileMode.Truncate, ensureReadable, ensureWritable,
 					ensureHasNonZeroByte, true, out failure);
 
 				// Locker is OK, return it:

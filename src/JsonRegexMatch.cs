@@ -152,13 +152,8 @@ namespace Zennorio.Utils
 
 				try
 				{
-					string pattern = Pattern ?? string.Empty;
-
-					if (!pattern.StartsWith("^", StringComparison.Ordinal))
-						pattern = "^" + pattern;
-
-					if (!pattern.EndsWith("$", StringComparison.Ordinal))
-						pattern += "$";
+					// Anchor the whole pattern, so that the anchors bind to every alternative:
+					string pattern = "^(?:" + (Pattern ?? string.Empty) + ")$";
 
 					return Regex.IsMatch(input ?? string.Empty, pattern, RegexOptions.Singleline | RegexOptions.CultureInvariant);
 				}

@@ -45,7 +45,7 @@ namespace Zennorio.Utils
             this.subKeys = new Dictionary<string, RegistryKeyHelper>(StringComparer.OrdinalIgnoreCase);
         }
 
-        internal static RegistryKeyHelper FromHKLM() => new RegistryKeyHelper(Registry.LocalMachine, true);
+        internal static RegistryKeyHelper FromHKLM() => new RegistryKeyHelper(Registry.LocalMachine, false);
 
         /// <summary>
         /// The new RegistryKey takes over the SafeRegistryHandle; ownsHandle decides whether
@@ -60,7 +60,7 @@ namespace Zennorio.Utils
             // Repeated calls do nothing after the first.
             if (isDisposed) return;
 
-            if (!canDisposeKey)
+            if (canDisposeKey)
             {
                 try { key.Dispose(); }
                 catch { }
@@ -85,7 +85,7 @@ namespace Zennorio.Utils
             try
             {
                 var subKey = parent.OpenSubKey(name);
-                helper = new RegistryKeyHelper(subKey, false);
+                helper = new RegistryKeyHelper(subKey, true);
                 return true;
             }
             catch

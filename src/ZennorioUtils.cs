@@ -356,7 +356,8 @@ namespace Zennorio.Utils
 
             if (trimmed.Length >= MAX_PATH)
             {
-                return Prefix + trimmed;
+                // A network share path \\server\share takes the UNC form \\?\UNC\server\share:
+                return trimmed.StartsWith(@"\\", StringComparison.Ordinal) ? Prefix + "UNC" + trimmed.Substring(1) : Prefix + trimmed;
             }
 
             return trimmed;
@@ -377,7 +378,8 @@ namespace Zennorio.Utils
                 return path;
             }
 
-            return pathTrm.Substring(Prefix.Length);
+            // The UNC form \\?\UNC\server\share goes back to \\server\share:
+            return pathTrm.StartsWith(Prefix + @"UNC\", StringComparison.Ordinal) ? @"\" + pathTrm.Substring(Prefix.Length + 3) : pathTrm.Substring(Prefix.Length);
         }
 
 

@@ -69,6 +69,18 @@ namespace Zennorio.Utils.Tests
         }
 
         [Fact]
+        public void Lock_AppendKeepsTheContentAndStartsAtItsEnd()
+        {
+            var path = WriteFile("log.txt", (byte)'a');
+
+            using (var locker = FileLocker.Lock(path, FileMode.Append, true, true, true, true))
+            using (var stream = locker.SimulateOpen(false, SeekOrigin.Current))
+                stream.WriteByte((byte)'b');
+
+            Assert.Equal("ab", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void LockTemporaryFile_IsDeletedByDeleteAndDispose()
         {
             var locker = FileLocker.LockTemporaryFile(true);
@@ -133,6 +145,9 @@ namespace Zennorio.Utils.Tests
                 Assert.Throws<InvalidOperationException>(() => locker.SimulateCreate());
 
                 first.Dispose();
+                Assert.Throws<InvalidOperationException>(() => locker.CopyTo(locker));
+                using (var stream = locker.SimulateOpen(true))
+                    Assert.Equal(1, stream.Length);
                 locker.SimulateCreate().Dispose();
             }
         }

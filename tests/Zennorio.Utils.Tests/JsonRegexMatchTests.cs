@@ -28,6 +28,7 @@ namespace Zennorio.Utils.Tests
             Assert.Equal("any-windows", JsonRegexMatch.FindFirstMatch(Input("Windows", "22631"), JArray.Parse(RuleSets)));
             Assert.Equal("any-windows", JsonRegexMatch.FindFirstMatch(Input("Windows"), RuleSets));
             Assert.Null(JsonRegexMatch.FindFirstMatch(Input("Linux Windows"), RuleSets));
+            Assert.Null(JsonRegexMatch.FindFirstMatch(Input("Windows"), @"[[""alt"", [""os"", ""Win|Mac""]]]"));
         }
 
         [Fact]
