@@ -17,6 +17,7 @@ namespace Zennorio.Utils
     {
         private const int MAX_PATH = 248;
         private const string Prefix = @"\\?\";
+        private const string UncPrefix = Prefix + @"UNC\";
 
         private static readonly object silentErrorLogSync = new object();
 
@@ -357,7 +358,7 @@ namespace Zennorio.Utils
             if (trimmed.Length >= MAX_PATH)
             {
                 // A network share path \\server\share takes the UNC form \\?\UNC\server\share:
-                return trimmed.StartsWith(@"\\", StringComparison.Ordinal) ? Prefix + "UNC" + trimmed.Substring(1) : Prefix + trimmed;
+                return trimmed.StartsWith(@"\\", StringComparison.Ordinal) ? UncPrefix + trimmed.Substring(2) : Prefix + trimmed;
             }
 
             return trimmed;
@@ -379,7 +380,7 @@ namespace Zennorio.Utils
             }
 
             // The UNC form \\?\UNC\server\share goes back to \\server\share:
-            return pathTrm.StartsWith(Prefix + @"UNC\", StringComparison.Ordinal) ? @"\" + pathTrm.Substring(Prefix.Length + 3) : pathTrm.Substring(Prefix.Length);
+            return pathTrm.StartsWith(UncPrefix, StringComparison.Ordinal) ? @"\\" + pathTrm.Substring(UncPrefix.Length) : pathTrm.Substring(Prefix.Length);
         }
 
 
