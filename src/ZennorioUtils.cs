@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Win32;
-using ServicePointManager = System.Net.ServicePointManager;
 
 namespace Zennorio.Utils
 {
@@ -147,11 +146,11 @@ namespace Zennorio.Utils
 
             try
             {
-                var dataGoups = new List<string>();
-                AppendWmiStringUUIDs("Win32_ComputerSystemProduct", "UUID", dataGoups);
-                if (dataGoups.Count > 0)
+                var uuids = new List<string>();
+                AppendWmiStringUUIDs("Win32_ComputerSystemProduct", "UUID", uuids);
+                if (uuids.Count > 0)
                 {
-                    return dataGoups[0];
+                    return uuids[0];
                 }
             }
             catch (Exception exception)
@@ -511,10 +510,10 @@ namespace Zennorio.Utils
                     return true;
                 }
 
-                const string askPath = @"Software\Microsoft\Windows\CurrentVersion\Bluetooth";
-                const int embeddedCodeMode = 1;
+                const string bluetoothPath = @"Software\Microsoft\Windows\CurrentVersion\Bluetooth";
+                const int advancedDiscoveryMode = 1;
 
-                Registry.SetValue($"HKEY_CURRENT_USER\\{askPath}", "AdvancedDiscoveryMode", embeddedCodeMode, RegistryValueKind.DWord);
+                Registry.SetValue($"HKEY_CURRENT_USER\\{bluetoothPath}", "AdvancedDiscoveryMode", advancedDiscoveryMode, RegistryValueKind.DWord);
 
                 return true;
             }

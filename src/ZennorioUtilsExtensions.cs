@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using FormattableString = System.FormattableString;
 
 namespace Zennorio.Utils
 {
