@@ -101,12 +101,12 @@ namespace Zennorio.Utils
             ref SP_DEVINFO_DATA deviceInfoData,
             DICS_FLAG scope,
             int hwProfile,
-            DIREG parameterRegistryValueKind,
+            DIREG keyType,
             int samDesired
         );
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "SetupDiGetDeviceRegistryPropertyW")]
-        private static extern bool SetupDiGetDeviceRegistryProperty_set(
+        private static extern bool SetupDiGetDeviceRegistryProperty(
             IntPtr deviceInfoSet,
             ref SP_DEVINFO_DATA deviceInfoData,
             SPDRP property,
@@ -116,7 +116,7 @@ namespace Zennorio.Utils
             out uint requiredSize);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "SetupDiGetDeviceRegistryPropertyW")]
-        private static extern bool SetupDiGetDeviceRegistryProperty_get(
+        private static extern bool SetupDiGetDeviceRegistryProperty(
             IntPtr deviceInfoSet,
             ref SP_DEVINFO_DATA deviceInfoData,
             SPDRP property,
@@ -138,12 +138,12 @@ namespace Zennorio.Utils
         private static readonly char[] NullChar = new[] { '\0' };
 
 
-        private static bool QueryDeviceDescription(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData, ref byte[] lastBuffer, out string friendlyName)
+        private static bool QueryDeviceDescription(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData, ref byte[] lastBuffer, out string description)
         {
-            friendlyName = "";
+            description = "";
 
             uint requiredSize;
-            if (!SetupDiGetDeviceRegistryProperty_get(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_DEVICEDESC,
+            if (!SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_DEVICEDESC,
                     IntPtr.Zero, IntPtr.Zero, 0, out requiredSize)
                 && Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
             {
@@ -156,14 +156,14 @@ namespace Zennorio.Utils
             }
 
             uint propertyRegDataType;
-            if (!SetupDiGetDeviceRegistryProperty_set(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_DEVICEDESC,
+            if (!SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_DEVICEDESC,
                     out propertyRegDataType, lastBuffer, requiredSize, out requiredSize)
                 || propertyRegDataType != REG_SZ)
             {
                 return false;
             }
 
-            friendlyName = Encoding.Unicode.GetString(lastBuffer, 0, (int)requiredSize).TrimEnd('\0').Trim();
+            description = Encoding.Unicode.GetString(lastBuffer, 0, (int)requiredSize).TrimEnd('\0').Trim();
 
             return true;
         }
@@ -174,7 +174,7 @@ namespace Zennorio.Utils
             hardwareIDs = Array.Empty<string>();
 
             uint requiredSize;
-            if (!SetupDiGetDeviceRegistryProperty_get(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_HARDWAREID,
+            if (!SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_HARDWAREID,
                     IntPtr.Zero, IntPtr.Zero, 0, out requiredSize)
                 && Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
             {
@@ -187,7 +187,7 @@ namespace Zennorio.Utils
             }
 
             uint propertyRegDataType;
-            if (!SetupDiGetDeviceRegistryProperty_set(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_HARDWAREID,
+            if (!SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData, SPDRP.SPDRP_HARDWAREID,
                     out propertyRegDataType, lastBuffer, requiredSize, out requiredSize)
                 || propertyRegDataType != REG_MULTI_SZ)
             {
@@ -237,19 +237,19 @@ namespace Zennorio.Utils
                         continue;
                     }
 
-                    using (var devicePary = RegistryKeyHelper.FromHandle(hDeviceRegistryKey, true))
+                    using (var deviceKey = RegistryKeyHelper.FromHandle(hDeviceRegistryKey, true))
                     {
-                        var portName = devicePary.GetValueString("PortName");
+                        var portName = deviceKey.GetValueString("PortName");
                         if (string.IsNullOrEmpty(portName))
                         {
                             continue;
                         }
 
-                        if (QueryDeviceDescription(deviceInfoSet, ref deviceInfoData, ref lastBuffer, out var friendlyName))
+                        if (QueryDeviceDescription(deviceInfoSet, ref deviceInfoData, ref lastBuffer, out var description))
                         {
                             QueryDeviceHardwareId(deviceInfoSet, ref deviceInfoData, ref lastBuffer, out var hardwareIDs);
 
-                            result.Add(new SerialPortInfo(portName, friendlyName, hardwareIDs: hardwareIDs));
+                            result.Add(new SerialPortInfo(portName, description, hardwareIDs: hardwareIDs));
                         }
                     }
                 }
@@ -277,10 +277,10 @@ namespace Zennorio.Utils
         }
 
 
-        /**
-         * Lists the available ports. This only lists the ports which actually exist as devices, so the application should (if capable) handles appearing / disappearing ports.
-         * @return Sorted list of available ports
-         */
+        /// <summary>
+        /// Lists the available ports. This only lists the ports which actually exist as devices, so the application should (if capable) handles appearing / disappearing ports.
+        /// </summary>
+        /// <returns>Sorted list of available ports</returns>
         internal static SerialPortInfo[] FindPorts()
         {
             if (!QueryUsingSetupAPI(GUID_DEVINTERFACE_SERENUM_BUS_ENUMERATOR,
