@@ -125,9 +125,9 @@ namespace Zennorio.Utils
 			internal int JsonLineNumber { get; }
 			internal RuleSet Parent { get; }
 
-			private static string ToDebugPosition(RuleSet parent, int ruleSetIndex, int jsonLineNumber)
+			private static string ToDebugPosition(RuleSet parent, int ruleIndex, int jsonLineNumber)
 			{
-				return FormattableString.Invariant($"{RuleSet.ToDebugPosition(parent)}; rule index: {ruleSetIndex}; rule line: {jsonLineNumber}");
+				return FormattableString.Invariant($"{RuleSet.ToDebugPosition(parent)}; rule index: {ruleIndex}; rule line: {jsonLineNumber}");
 			}
 
 			internal string DebugPosition => ToDebugPosition(Parent, RuleIndex, JsonLineNumber);
