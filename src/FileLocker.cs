@@ -258,7 +258,8 @@ namespace Zennorio.Utils
 			// Open the file read-only, sharing read/write access with the locker that holds it.
 			try {
 				return new FileStream(
-					filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+					filePath, OpeningLockedFileForReading.FileMode, OpeningLockedFileForReading.FileAccess,
+					OpeningLockedFileForReading.FileShare);
 			}
 			catch (Exception ex) {
 				if (ShouldRethrowAsIs(ex)) throw;
@@ -935,9 +936,9 @@ namespace Zennorio.Utils
 				Exception[] exceps;
 				if (exceptions == null) exceps = null;
 				else {
-					var none_null = exceptions.Where((ex) => ex != null);
-					if (none_null == null) exceps = null;
-					else exceps = none_null.ToArray();
+					var nonNull = exceptions.Where((ex) => ex != null);
+					if (nonNull == null) exceps = null;
+					else exceps = nonNull.ToArray();
 				}
 				if (exceps == null) exceps = Array.Empty<Exception>();
 
