@@ -6,6 +6,9 @@
  * name, adding the Bluetooth device name and direction.
  */
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 
 namespace Zennorio.Utils
 {
@@ -119,9 +122,8 @@ namespace Zennorio.Utils
 
         public override bool Equals(object obj)
         {
-            if (obj is SerialPortInfo)
+            if (obj is SerialPortInfo inf)
             {
-                var inf = (SerialPortInfo)obj;
                 return this.Equals(inf);
             }
             return false;
@@ -175,7 +177,7 @@ namespace Zennorio.Utils
         /// COMX makes int.Parse throw FormatException, which propagates out of CompareTo.
         /// </summary>
         private int GetComPortNumber()
-            => int.Parse(this.PortName.Substring("COM".Length), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture);
+            => int.Parse(this.PortName.Substring("COM".Length), NumberStyles.Integer, CultureInfo.InvariantCulture);
         #endregion
 
         private static string RemoveSuffixIfPresent(string str, string suffix)
@@ -204,10 +206,10 @@ namespace Zennorio.Utils
 
             // Keyed ignoring case; when two Bluetooth entries share a port name, the later one
             // overwrites the earlier.
-            var bluetoothPortsDict = new System.Collections.Generic.Dictionary<string, BluetoothSerialPortInfo>(StringComparer.OrdinalIgnoreCase);
-            System.Linq.Enumerable.ToList(bluetoothPorts).ForEach(elem => bluetoothPortsDict[elem.PortName] = elem);
+            var bluetoothPortsDict = new Dictionary<string, BluetoothSerialPortInfo>(StringComparer.OrdinalIgnoreCase);
+            bluetoothPorts.ToList().ForEach(elem => bluetoothPortsDict[elem.PortName] = elem);
 
-            var res = new System.Collections.Generic.List<SerialPortInfo>();
+            var res = new List<SerialPortInfo>();
 
             // Keeps the order of ports; entries without a Bluetooth match are copied as they are.
             foreach (var port in ports)
@@ -225,13 +227,9 @@ namespace Zennorio.Utils
                 }
                 else
                 {
-                    res.Add
-                       (port);
+                    res.Add(port);
                 }
             }
-
-
-
 
             // A new array whenever Bluetooth data was supplied; the early return instead hands
             // back the caller's own array.
