@@ -203,20 +203,20 @@ namespace Zennorio.Utils
                 {
                     var currentName = sk.GetValueString("ServiceName");
 
-                    ulong pnpHex;
+                    ulong servicePnpInstance;
 
-                    if (!TryParse(sk.GetValueString("PnpInstance"), out pnpHex)) continue;
+                    if (!TryParse(sk.GetValueString("PnpInstance"), out servicePnpInstance)) continue;
 
                     var assocBytes = sk.GetValueObject("AssocBdAddr") as byte[];
                     if (assocBytes == null) continue;
 
-                    ulong bthHex;
+                    ulong serviceBthAddress;
                     try
                     {
                         // BitConverter reads bytes in machine order, so on little-endian Windows
                         // the bytes 55 44 33 22 11 00 00 00 give 0x001122334455, the same number
                         // TryParseHex gets from the path.
-                        bthHex = BitConverter.ToUInt64(assocBytes, 0);
+                        serviceBthAddress = BitConverter.ToUInt64(assocBytes, 0);
                     }
                     catch
                     {
@@ -226,10 +226,10 @@ namespace Zennorio.Utils
                     // Either the instance number or the address is enough to match. The loop never
                     // stops early, so the last matching entry decides the name, and an empty
                     // ServiceName falls back to the BTHENUM table keyed by address.
-                    if (pnpHex == hexPnpInstance || bthHex == hexBthAddress)
+                    if (servicePnpInstance == hexPnpInstance || serviceBthAddress == hexBthAddress)
                     {
                         if (string.IsNullOrEmpty(currentName))
-                            bluetoothServices.TryGetValue(bthHex, out currentName);
+                            bluetoothServices.TryGetValue(serviceBthAddress, out currentName);
                         bluetoothName = currentName;
                     }
                 }
@@ -335,12 +335,12 @@ namespace Zennorio.Utils
 
                     var friendlyName = subkey.GetValueString("FriendlyName");
                     var serviceHex = m.Groups[1].Value;
-                    ulong serviceUint;
+                    ulong deviceAddress;
 
                     // A hex part that overflows 64 bits fails TryParseHex and is skipped.
-                    if (TryParseHex(serviceHex, out serviceUint) && !dict.ContainsKey(serviceUint))
+                    if (TryParseHex(serviceHex, out deviceAddress) && !dict.ContainsKey(deviceAddress))
                     {
-                        dict.Add(serviceUint, friendlyName);
+                        dict.Add(deviceAddress, friendlyName);
                     }
                 }
             }
