@@ -54,7 +54,7 @@ namespace Zennorio.Utils
         internal static RegistryKeyHelper FromHandle(IntPtr ptr, bool ownsHandle)
             => new RegistryKeyHelper(RegistryKey.FromHandle(new SafeRegistryHandle(ptr, ownsHandle)), true);
 
-        #region IDispose
+        #region IDisposable
         public void Dispose()
         {
             // Repeated calls do nothing after the first.
